@@ -1,0 +1,385 @@
+using Microsoft.VisualBasic;
+using Microsoft.VisualBasic.CompilerServices;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Threading;
+
+namespace CalbeMex
+{
+	public class AppManager
+	{
+		private readonly object ACAD2019PATH;
+		private readonly object ACAD2020PATH;
+		private object tACAD;
+		private object tDoc;
+
+		public AppManager()
+		{
+			ACAD2019PATH = "AutoCAD 2019\\acad.exe";
+			ACAD2020PATH = "AutoCAD 2020\\acad.exe";
+			tACAD = null;
+			tDoc = null;
+		}
+
+		public void TestThing()
+		{
+			Interaction.MsgBox("Hello World!", MsgBoxStyle.OkOnly, null);
+		}
+
+		public void GetAcad(ref string AcadExePath, ref string AcadParameters)
+		{
+			// Closes every open drawing without saving before the restart, so unsaved changes in
+			// the old session are lost; a failure here is swallowed and the old reference is
+			// dropped anyway.
+			if (tACAD != null)
+			{
+				try
+				{
+					IEnumerator enumerator = ((System.Collections.IEnumerable)NewLateBinding.LateGet(tACAD, null, "Documents", new object[] { }, null, null, null)).GetEnumerator();
+					try
+					{
+						while (enumerator.MoveNext())
+						{
+							object objectValue = RuntimeHelpers.GetObjectValue(enumerator.Current);
+							NewLateBinding.LateCall(objectValue, null, "Close", new object[] { false }, null, null, null, true);
+						}
+					}
+					finally
+					{
+						(enumerator as IDisposable)?.Dispose();
+					}
+				}
+				catch (Exception ex)
+				{
+					ProjectData.SetProjectError(ex);
+					Exception ex2 = ex;
+					ProjectData.ClearProjectError();
+				}
+
+				tACAD = null;
+			}
+			string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(AcadExePath);
+			Process[] processes = Process.GetProcesses();
+			for (int i = 0; i < processes.Length; i = checked(i + 1))
+			{
+				Process process = processes[i];
+				// The upper-cased file name is used as a Like pattern, so every running process
+				// whose name matches it is killed, including ones the caller did not start, and
+				// '*', '?' or '#' in the name act as wildcards.
+				if (LikeOperator.LikeString(process.ProcessName.ToUpper(), fileNameWithoutExtension.ToUpper(), CompareMethod.Binary))
+				{
+					process.Kill();
+				}
+			}
+			Process.Start(AcadExePath, AcadParameters);
+			// Attach loop: one second between tries and up to 121 tries, so about two minutes at
+			// most. When it runs out the method returns without error, and tACAD may still hold
+			// nothing usable.
+			int num = 0;
+			while (true)
+			{
+				Thread.Sleep(checked(1 * 1000));
+				try
+				{
+					// Only an executable named exactly "acad" (any case) binds to the AutoCAD COM
+					// server; every other name falls back to the BricsCAD ProgID, so a renamed or
+					// third executable is attached as BricsCAD.
+					if (Operators.CompareString(fileNameWithoutExtension.ToUpper(), "ACAD", false) == 0)
+					{
+						tACAD = RuntimeHelpers.GetObjectValue(Interaction.GetObject(null, "Autocad.Application"));
+					}
+					else
+					{
+						tACAD = RuntimeHelpers.GetObjectValue(Interaction.GetObject(null, "BricscadApp.AcadApplication"));
+					}
+
+					NewLateBinding.LateSet(tACAD, null, "Visible", new object[]
+					{
+						true
+					}, null, null);
+					// Extra pause after a successful attach, before the caller sends any calls to
+					// the application.
+					Thread.Sleep(checked(2 * 1000));
+					break;
+				}
+				catch (Exception ex3)
+				{
+					ProjectData.SetProjectError(ex3);
+					Exception ex4 = ex3;
+					ProjectData.ClearProjectError();
+				}
+				checked
+				{
+					num++;
+				}
+				if (num > 120)
+				{
+					break;
+				}
+			}
+		}
+
+		/// <summary>
+		/// Fails if GetAcad never attached, because tACAD is then null; the return value is always
+		/// null.
+		/// </summary>
+		public object CloseAcad()
+		{
+			NewLateBinding.LateCall(tACAD, null, "Quit", new object[] { }, null, null, null, true);
+			return default;
+		}
+
+		/// <summary>
+		/// Errors such as an unknown or already ended PID are swallowed.
+		/// </summary>
+		public void CloseProcess(ref int tPID)
+		{
+			try
+			{
+				Process processById = Process.GetProcessById(tPID);
+				processById.Kill();
+			}
+			catch (Exception ex)
+			{
+				ProjectData.SetProjectError(ex);
+				Exception ex2 = ex;
+				ProjectData.ClearProjectError();
+			}
+		}
+
+		/// <summary>
+		/// Up to 20 tries two seconds apart; returns false only when every try threw.
+		/// </summary>
+		public bool NewFile()
+		{
+			bool result;
+			int num = 20;
+			result = false;
+			while (!result && num > 0)
+			{
+				try
+				{
+					NewLateBinding.LateCall(NewLateBinding.LateGet(tACAD, null, "Documents", new object[] { }, null, null, null), null, "add", new object[] { }, null, null, null, true);
+					// Polls ActiveDocument with no delay and no limit until it succeeds, so this
+					// can spin forever if the new drawing never becomes active.
+					while (true)
+					{
+						try
+						{
+							tDoc = RuntimeHelpers.GetObjectValue(NewLateBinding.LateGet(tACAD, null, "ActiveDocument", new object[] { }, null, null, null));
+							break;
+						}
+						catch (Exception ex)
+						{
+							ProjectData.SetProjectError(ex);
+							Exception ex2 = ex;
+							ProjectData.ClearProjectError();
+						}
+					}
+					result = true;
+					break;
+				}
+				catch (Exception ex3)
+				{
+					ProjectData.SetProjectError(ex3);
+					Exception ex4 = ex3;
+					result = false;
+					ProjectData.ClearProjectError();
+				}
+
+				checked
+				{
+					num--;
+				}
+				Thread.Sleep(2000);
+			}
+			return result;
+		}
+
+		/// <summary>
+		/// Same 20-try retry as NewFile. Open gets a by-ref argument, so tFilePath may come back
+		/// changed by the call.
+		/// </summary>
+		public bool OpenFile(ref string tFilePath)
+		{
+			bool result;
+			int num = 20;
+			result = false;
+			while (!result && num > 0)
+			{
+				try
+				{
+					object obj = NewLateBinding.LateGet(tACAD, null, "Documents", new object[] { }, null, null, null);
+					string memberName = "Open";
+					object[] array = new object[]
+					{
+						tFilePath
+					};
+					object[] array2 = array;
+					bool[] array3 = new bool[]
+					{
+						true
+					};
+					bool[] array4 = array3;
+					NewLateBinding.LateCall(obj, null, memberName, array, null, null, array3, true);
+					if (array4[0])
+					{
+						tFilePath = (string)Conversions.ChangeType(RuntimeHelpers.GetObjectValue(array2[0]), typeof(string));
+					}
+					while (true)
+					{
+						try
+						{
+							tDoc = RuntimeHelpers.GetObjectValue(NewLateBinding.LateGet(tACAD, null, "ActiveDocument", new object[] { }, null, null, null));
+							break;
+						}
+						catch (Exception ex)
+						{
+							ProjectData.SetProjectError(ex);
+							Exception ex2 = ex;
+							ProjectData.ClearProjectError();
+						}
+					}
+					result = true;
+					break;
+				}
+				catch (Exception ex3)
+				{
+					ProjectData.SetProjectError(ex3);
+					Exception ex4 = ex3;
+					result = false;
+					ProjectData.ClearProjectError();
+				}
+
+				checked
+				{
+					num--;
+				}
+				Thread.Sleep(2000);
+			}
+			return result;
+		}
+
+		public void SaveFile()
+		{
+			// Retries Save with no delay and no limit; a document that always refuses to save
+			// keeps this thread busy for good.
+			while (true)
+			{
+				try
+				{
+					NewLateBinding.LateCall(tDoc, null, "Save", new object[] { }, null, null, null, true);
+					break;
+				}
+				catch (Exception ex)
+				{
+					ProjectData.SetProjectError(ex);
+					Exception ex2 = ex;
+					ProjectData.ClearProjectError();
+				}
+			}
+		}
+
+		public void SaveFileAs(ref string tFileFullPath)
+		{
+			bool flag = false;
+			// At most five SaveAs tries with no pause between them; when all fail the method
+			// returns quietly and the caller cannot tell.
+			int num = 1;
+			while (!flag && num <= 5)
+			{
+				try
+				{
+					object obj = tDoc;
+					string memberName = "SaveAs";
+					object[] array = new object[]
+					{
+						tFileFullPath
+					};
+					object[] array2 = array;
+					bool[] array3 = new bool[]
+					{
+						true
+					};
+					bool[] array4 = array3;
+					NewLateBinding.LateCall(obj, null, memberName, array, null, null, array3, true);
+					if (array4[0])
+					{
+						tFileFullPath = (string)Conversions.ChangeType(RuntimeHelpers.GetObjectValue(array2[0]), typeof(string));
+					}
+					flag = true;
+				}
+				catch (Exception ex)
+				{
+					ProjectData.SetProjectError(ex);
+					Exception ex2 = ex;
+					checked
+					{
+						num++;
+					}
+					ProjectData.ClearProjectError();
+				}
+			}
+		}
+
+		public void CloseFile()
+		{
+			// Same unbounded retry as SaveFile. tDoc still points to the closed document
+			// afterwards.
+			while (true)
+			{
+				try
+				{
+					NewLateBinding.LateCall(tDoc, null, "Close", new object[] { }, null, null, null, true);
+					break;
+				}
+				catch (Exception ex)
+				{
+					ProjectData.SetProjectError(ex);
+					Exception ex2 = ex;
+					ProjectData.ClearProjectError();
+				}
+			}
+		}
+
+		public void Command(ref string tCommand)
+		{
+			// Looks up ActiveDocument on every try, so the command goes to whichever drawing is
+			// active at that moment, not necessarily tDoc; retries with no limit or delay.
+			while (true)
+			{
+				try
+				{
+					object obj = NewLateBinding.LateGet(tACAD, null, "ActiveDocument", new object[] { }, null, null, null);
+					string memberName = "SendCommand";
+					object[] array = new object[]
+					{
+						tCommand
+					};
+					object[] array2 = array;
+					bool[] array3 = new bool[]
+					{
+						true
+					};
+					bool[] array4 = array3;
+					NewLateBinding.LateCall(obj, null, memberName, array, null, null, array3, true);
+					if (array4[0])
+					{
+						tCommand = (string)Conversions.ChangeType(RuntimeHelpers.GetObjectValue(array2[0]), typeof(string));
+					}
+					break;
+				}
+				catch (Exception ex)
+				{
+					ProjectData.SetProjectError(ex);
+					Exception ex2 = ex;
+					ProjectData.ClearProjectError();
+				}
+			}
+		}
+	}
+}
