@@ -69,13 +69,24 @@ namespace CalbeMex
 				Process process = processes[i];
 				// The upper-cased file name is used as a Like pattern, so every running process
 				// whose name matches it is killed, including ones the caller did not start, and
-				// '*', '?' or '#' in the name act as wildcards.
-				if (LikeOperator.LikeString(process.ProcessName.ToUpper(), fileNameWithoutExtension.ToUpper(), CompareMethod.Binary))
+				// '*', '?' or '#' in the name act as wildcards. A process that ends during the
+				// scan is passed over.
+				try
 				{
-					process.Kill();
+					if (LikeOperator.LikeString(process.ProcessName.ToUpper(), fileNameWithoutExtension.ToUpper(), CompareMethod.Binary))
+					{
+						process.Kill();
+					}
 				}
+				catch (InvalidOperationException ex5)
+				{
+					ProjectData.SetProjectError(ex5);
+					InvalidOperationException ex6 = ex5;
+					ProjectData.ClearProjectError();
+				}
+				process.Dispose();
 			}
-			Process.Start(AcadExePath, AcadParameters);
+			Process.Start(AcadExePath, AcadParameters)?.Dispose();
 			// Attach loop: one second between tries and up to 121 tries, so about two minutes at
 			// most. When it runs out the method returns without error, and tACAD may still hold
 			// nothing usable.
@@ -142,6 +153,7 @@ namespace CalbeMex
 			{
 				Process processById = Process.GetProcessById(tPID);
 				processById.Kill();
+				processById.Dispose();
 			}
 			catch (Exception ex)
 			{
@@ -266,8 +278,9 @@ namespace CalbeMex
 
 		public void SaveFile()
 		{
-			// Retries Save with no delay and no limit; a document that always refuses to save
-			// keeps this thread busy for good.
+			// Up to 20 tries two seconds apart, as in NewFile; when every try fails the last
+			// error is thrown to the caller.
+			int num = 20;
 			while (true)
 			{
 				try
@@ -279,16 +292,25 @@ namespace CalbeMex
 				{
 					ProjectData.SetProjectError(ex);
 					Exception ex2 = ex;
+					checked
+					{
+						num--;
+					}
+					if (num == 0)
+					{
+						throw;
+					}
 					ProjectData.ClearProjectError();
 				}
+				Thread.Sleep(2000);
 			}
 		}
 
 		public void SaveFileAs(ref string tFileFullPath)
 		{
 			bool flag = false;
-			// At most five SaveAs tries with no pause between them; when all fail the method
-			// returns quietly and the caller cannot tell.
+			// At most five SaveAs tries with no pause between them; when all fail the last error
+			// is thrown to the caller.
 			int num = 1;
 			while (!flag && num <= 5)
 			{
@@ -321,6 +343,10 @@ namespace CalbeMex
 					{
 						num++;
 					}
+					if (num > 5)
+					{
+						throw;
+					}
 					ProjectData.ClearProjectError();
 				}
 			}
@@ -328,8 +354,8 @@ namespace CalbeMex
 
 		public void CloseFile()
 		{
-			// Same unbounded retry as SaveFile. tDoc still points to the closed document
-			// afterwards.
+			// Same retry as SaveFile. tDoc still points to the closed document afterwards.
+			int num = 20;
 			while (true)
 			{
 				try
@@ -341,15 +367,25 @@ namespace CalbeMex
 				{
 					ProjectData.SetProjectError(ex);
 					Exception ex2 = ex;
+					checked
+					{
+						num--;
+					}
+					if (num == 0)
+					{
+						throw;
+					}
 					ProjectData.ClearProjectError();
 				}
+				Thread.Sleep(2000);
 			}
 		}
 
 		public void Command(ref string tCommand)
 		{
 			// Looks up ActiveDocument on every try, so the command goes to whichever drawing is
-			// active at that moment, not necessarily tDoc; retries with no limit or delay.
+			// active at that moment, not necessarily tDoc; same retry as SaveFile.
+			int num = 20;
 			while (true)
 			{
 				try
@@ -377,8 +413,17 @@ namespace CalbeMex
 				{
 					ProjectData.SetProjectError(ex);
 					Exception ex2 = ex;
+					checked
+					{
+						num--;
+					}
+					if (num == 0)
+					{
+						throw;
+					}
 					ProjectData.ClearProjectError();
 				}
+				Thread.Sleep(2000);
 			}
 		}
 	}

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -38,6 +39,25 @@ namespace CalbeMex.Tests
 			manager.CloseProcess(ref pid);
 			Assert.True(process.WaitForExit(10000));
 			manager.CloseProcess(ref pid);
+		}
+
+		[Fact]
+		public async Task DrawingJobsThrowWhenNoDrawingAnswers()
+		{
+			// GetAcad never attached, so every try fails: each job must end and report it.
+			AppManager manager = new AppManager();
+			string path = Path.Combine(Path.GetTempPath(), "drawing.dwg");
+			string command = "_LINE 0,0 10,10  ";
+			Task[] jobs =
+			{
+				Task.Run(() => manager.SaveFile()),
+				Task.Run(() => manager.SaveFileAs(ref path)),
+				Task.Run(() => manager.CloseFile()),
+				Task.Run(() => manager.Command(ref command))
+			};
+			Task all = Task.WhenAll(jobs);
+			Assert.Same(all, await Task.WhenAny(all, Task.Delay(120000)));
+			Assert.All(jobs, job => Assert.True(job.IsFaulted));
 		}
 
 		[Fact]
