@@ -2,7 +2,6 @@ using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.CompilerServices;
@@ -56,7 +55,6 @@ namespace CalbeMex
 				catch (Exception ex)
 				{
 					ProjectData.SetProjectError(ex);
-					Exception ex2 = ex;
 					ProjectData.ClearProjectError();
 				}
 
@@ -78,10 +76,9 @@ namespace CalbeMex
 						process.Kill();
 					}
 				}
-				catch (InvalidOperationException ex5)
+				catch (InvalidOperationException ex)
 				{
-					ProjectData.SetProjectError(ex5);
-					InvalidOperationException ex6 = ex5;
+					ProjectData.SetProjectError(ex);
 					ProjectData.ClearProjectError();
 				}
 				process.Dispose();
@@ -117,10 +114,9 @@ namespace CalbeMex
 					Thread.Sleep(checked(2 * 1000));
 					break;
 				}
-				catch (Exception ex3)
+				catch (Exception ex)
 				{
-					ProjectData.SetProjectError(ex3);
-					Exception ex4 = ex3;
+					ProjectData.SetProjectError(ex);
 					ProjectData.ClearProjectError();
 				}
 				checked
@@ -158,7 +154,6 @@ namespace CalbeMex
 			catch (Exception ex)
 			{
 				ProjectData.SetProjectError(ex);
-				Exception ex2 = ex;
 				ProjectData.ClearProjectError();
 			}
 		}
@@ -188,17 +183,15 @@ namespace CalbeMex
 						catch (Exception ex)
 						{
 							ProjectData.SetProjectError(ex);
-							Exception ex2 = ex;
 							ProjectData.ClearProjectError();
 						}
 					}
 					result = true;
 					break;
 				}
-				catch (Exception ex3)
+				catch (Exception ex)
 				{
-					ProjectData.SetProjectError(ex3);
-					Exception ex4 = ex3;
+					ProjectData.SetProjectError(ex);
 					result = false;
 					ProjectData.ClearProjectError();
 				}
@@ -252,17 +245,15 @@ namespace CalbeMex
 						catch (Exception ex)
 						{
 							ProjectData.SetProjectError(ex);
-							Exception ex2 = ex;
 							ProjectData.ClearProjectError();
 						}
 					}
 					result = true;
 					break;
 				}
-				catch (Exception ex3)
+				catch (Exception ex)
 				{
-					ProjectData.SetProjectError(ex3);
-					Exception ex4 = ex3;
+					ProjectData.SetProjectError(ex);
 					result = false;
 					ProjectData.ClearProjectError();
 				}
@@ -291,7 +282,6 @@ namespace CalbeMex
 				catch (Exception ex)
 				{
 					ProjectData.SetProjectError(ex);
-					Exception ex2 = ex;
 					checked
 					{
 						num--;
@@ -338,7 +328,6 @@ namespace CalbeMex
 				catch (Exception ex)
 				{
 					ProjectData.SetProjectError(ex);
-					Exception ex2 = ex;
 					checked
 					{
 						num++;
@@ -366,7 +355,6 @@ namespace CalbeMex
 				catch (Exception ex)
 				{
 					ProjectData.SetProjectError(ex);
-					Exception ex2 = ex;
 					checked
 					{
 						num--;
@@ -412,7 +400,6 @@ namespace CalbeMex
 				catch (Exception ex)
 				{
 					ProjectData.SetProjectError(ex);
-					Exception ex2 = ex;
 					checked
 					{
 						num--;
