@@ -224,16 +224,14 @@ namespace CalbeMex
 					{
 						tFilePath
 					};
-					object[] array2 = array;
 					bool[] array3 = new bool[]
 					{
 						true
 					};
-					bool[] array4 = array3;
 					NewLateBinding.LateCall(obj, null, memberName, array, null, null, array3, true);
-					if (array4[0])
+					if (array3[0])
 					{
-						tFilePath = (string)Conversions.ChangeType(RuntimeHelpers.GetObjectValue(array2[0]), typeof(string));
+						tFilePath = (string)Conversions.ChangeType(RuntimeHelpers.GetObjectValue(array[0]), typeof(string));
 					}
 					while (true)
 					{
@@ -306,22 +304,19 @@ namespace CalbeMex
 			{
 				try
 				{
-					object obj = tDoc;
 					string memberName = "SaveAs";
 					object[] array = new object[]
 					{
 						tFileFullPath
 					};
-					object[] array2 = array;
 					bool[] array3 = new bool[]
 					{
 						true
 					};
-					bool[] array4 = array3;
-					NewLateBinding.LateCall(obj, null, memberName, array, null, null, array3, true);
-					if (array4[0])
+					NewLateBinding.LateCall(tDoc, null, memberName, array, null, null, array3, true);
+					if (array3[0])
 					{
-						tFileFullPath = (string)Conversions.ChangeType(RuntimeHelpers.GetObjectValue(array2[0]), typeof(string));
+						tFileFullPath = (string)Conversions.ChangeType(RuntimeHelpers.GetObjectValue(array[0]), typeof(string));
 					}
 					flag = true;
 				}
@@ -384,16 +379,14 @@ namespace CalbeMex
 					{
 						tCommand
 					};
-					object[] array2 = array;
 					bool[] array3 = new bool[]
 					{
 						true
 					};
-					bool[] array4 = array3;
 					NewLateBinding.LateCall(obj, null, memberName, array, null, null, array3, true);
-					if (array4[0])
+					if (array3[0])
 					{
-						tCommand = (string)Conversions.ChangeType(RuntimeHelpers.GetObjectValue(array2[0]), typeof(string));
+						tCommand = (string)Conversions.ChangeType(RuntimeHelpers.GetObjectValue(array[0]), typeof(string));
 					}
 					break;
 				}
