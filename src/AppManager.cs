@@ -43,8 +43,8 @@ namespace CalbeMex
 					{
 						while (enumerator.MoveNext())
 						{
-							object objectValue = RuntimeHelpers.GetObjectValue(enumerator.Current);
-							NewLateBinding.LateCall(objectValue, null, "Close", new object[] { false }, null, null, null, true);
+							object document = RuntimeHelpers.GetObjectValue(enumerator.Current);
+							NewLateBinding.LateCall(document, null, "Close", new object[] { false }, null, null, null, true);
 						}
 					}
 					finally
@@ -87,7 +87,7 @@ namespace CalbeMex
 			// Attach loop: one second between tries and up to 121 tries, so about two minutes at
 			// most. When it runs out the method returns without error, and tACAD may still hold
 			// nothing usable.
-			int num = 0;
+			int tries = 0;
 			while (true)
 			{
 				Thread.Sleep(checked(1 * 1000));
@@ -121,9 +121,9 @@ namespace CalbeMex
 				}
 				checked
 				{
-					num++;
+					tries++;
 				}
-				if (num > 120)
+				if (tries > 120)
 				{
 					break;
 				}
@@ -147,9 +147,9 @@ namespace CalbeMex
 		{
 			try
 			{
-				Process processById = Process.GetProcessById(tPID);
-				processById.Kill();
-				processById.Dispose();
+				Process process = Process.GetProcessById(tPID);
+				process.Kill();
+				process.Dispose();
 			}
 			catch (Exception ex)
 			{
@@ -164,9 +164,9 @@ namespace CalbeMex
 		public bool NewFile()
 		{
 			bool result;
-			int num = 20;
+			int triesLeft = 20;
 			result = false;
-			while (!result && num > 0)
+			while (!result && triesLeft > 0)
 			{
 				try
 				{
@@ -198,7 +198,7 @@ namespace CalbeMex
 
 				checked
 				{
-					num--;
+					triesLeft--;
 				}
 				Thread.Sleep(2000);
 			}
@@ -212,26 +212,26 @@ namespace CalbeMex
 		public bool OpenFile(ref string tFilePath)
 		{
 			bool result;
-			int num = 20;
+			int triesLeft = 20;
 			result = false;
-			while (!result && num > 0)
+			while (!result && triesLeft > 0)
 			{
 				try
 				{
-					object obj = NewLateBinding.LateGet(tACAD, null, "Documents", new object[] { }, null, null, null);
+					object documents = NewLateBinding.LateGet(tACAD, null, "Documents", new object[] { }, null, null, null);
 					string memberName = "Open";
-					object[] array = new object[]
+					object[] arguments = new object[]
 					{
 						tFilePath
 					};
-					bool[] array3 = new bool[]
+					bool[] copyBack = new bool[]
 					{
 						true
 					};
-					NewLateBinding.LateCall(obj, null, memberName, array, null, null, array3, true);
-					if (array3[0])
+					NewLateBinding.LateCall(documents, null, memberName, arguments, null, null, copyBack, true);
+					if (copyBack[0])
 					{
-						tFilePath = (string)Conversions.ChangeType(RuntimeHelpers.GetObjectValue(array[0]), typeof(string));
+						tFilePath = (string)Conversions.ChangeType(RuntimeHelpers.GetObjectValue(arguments[0]), typeof(string));
 					}
 					while (true)
 					{
@@ -258,7 +258,7 @@ namespace CalbeMex
 
 				checked
 				{
-					num--;
+					triesLeft--;
 				}
 				Thread.Sleep(2000);
 			}
@@ -269,7 +269,7 @@ namespace CalbeMex
 		{
 			// Up to 20 tries two seconds apart, as in NewFile; when every try fails the last
 			// error is thrown to the caller.
-			int num = 20;
+			int triesLeft = 20;
 			while (true)
 			{
 				try
@@ -282,9 +282,9 @@ namespace CalbeMex
 					ProjectData.SetProjectError(ex);
 					checked
 					{
-						num--;
+						triesLeft--;
 					}
-					if (num == 0)
+					if (triesLeft == 0)
 					{
 						throw;
 					}
@@ -296,38 +296,38 @@ namespace CalbeMex
 
 		public void SaveFileAs(ref string tFileFullPath)
 		{
-			bool flag = false;
+			bool saved = false;
 			// At most five SaveAs tries with no pause between them; when all fail the last error
 			// is thrown to the caller.
-			int num = 1;
-			while (!flag && num <= 5)
+			int attempt = 1;
+			while (!saved && attempt <= 5)
 			{
 				try
 				{
 					string memberName = "SaveAs";
-					object[] array = new object[]
+					object[] arguments = new object[]
 					{
 						tFileFullPath
 					};
-					bool[] array3 = new bool[]
+					bool[] copyBack = new bool[]
 					{
 						true
 					};
-					NewLateBinding.LateCall(tDoc, null, memberName, array, null, null, array3, true);
-					if (array3[0])
+					NewLateBinding.LateCall(tDoc, null, memberName, arguments, null, null, copyBack, true);
+					if (copyBack[0])
 					{
-						tFileFullPath = (string)Conversions.ChangeType(RuntimeHelpers.GetObjectValue(array[0]), typeof(string));
+						tFileFullPath = (string)Conversions.ChangeType(RuntimeHelpers.GetObjectValue(arguments[0]), typeof(string));
 					}
-					flag = true;
+					saved = true;
 				}
 				catch (Exception ex)
 				{
 					ProjectData.SetProjectError(ex);
 					checked
 					{
-						num++;
+						attempt++;
 					}
-					if (num > 5)
+					if (attempt > 5)
 					{
 						throw;
 					}
@@ -339,7 +339,7 @@ namespace CalbeMex
 		public void CloseFile()
 		{
 			// Same retry as SaveFile. tDoc still points to the closed document afterwards.
-			int num = 20;
+			int triesLeft = 20;
 			while (true)
 			{
 				try
@@ -352,9 +352,9 @@ namespace CalbeMex
 					ProjectData.SetProjectError(ex);
 					checked
 					{
-						num--;
+						triesLeft--;
 					}
-					if (num == 0)
+					if (triesLeft == 0)
 					{
 						throw;
 					}
@@ -368,25 +368,25 @@ namespace CalbeMex
 		{
 			// Looks up ActiveDocument on every try, so the command goes to whichever drawing is
 			// active at that moment, not necessarily tDoc; same retry as SaveFile.
-			int num = 20;
+			int triesLeft = 20;
 			while (true)
 			{
 				try
 				{
-					object obj = NewLateBinding.LateGet(tACAD, null, "ActiveDocument", new object[] { }, null, null, null);
+					object activeDocument = NewLateBinding.LateGet(tACAD, null, "ActiveDocument", new object[] { }, null, null, null);
 					string memberName = "SendCommand";
-					object[] array = new object[]
+					object[] arguments = new object[]
 					{
 						tCommand
 					};
-					bool[] array3 = new bool[]
+					bool[] copyBack = new bool[]
 					{
 						true
 					};
-					NewLateBinding.LateCall(obj, null, memberName, array, null, null, array3, true);
-					if (array3[0])
+					NewLateBinding.LateCall(activeDocument, null, memberName, arguments, null, null, copyBack, true);
+					if (copyBack[0])
 					{
-						tCommand = (string)Conversions.ChangeType(RuntimeHelpers.GetObjectValue(array[0]), typeof(string));
+						tCommand = (string)Conversions.ChangeType(RuntimeHelpers.GetObjectValue(arguments[0]), typeof(string));
 					}
 					break;
 				}
@@ -395,9 +395,9 @@ namespace CalbeMex
 					ProjectData.SetProjectError(ex);
 					checked
 					{
-						num--;
+						triesLeft--;
 					}
-					if (num == 0)
+					if (triesLeft == 0)
 					{
 						throw;
 					}
