@@ -90,7 +90,7 @@ namespace CalbeMex
 			int tries = 0;
 			while (true)
 			{
-				Thread.Sleep(checked(1 * 1000));
+				Thread.Sleep(1000);
 				try
 				{
 					// Only an executable named exactly "acad" (any case) binds to the AutoCAD COM
@@ -111,7 +111,7 @@ namespace CalbeMex
 					}, null, null);
 					// Extra pause after a successful attach, before the caller sends any calls to
 					// the application.
-					Thread.Sleep(checked(2 * 1000));
+					Thread.Sleep(2000);
 					break;
 				}
 				catch (Exception ex)
